@@ -1,0 +1,33 @@
+using System.Windows;
+using System.Web.Script.Serialization;
+using System.Windows.Threading;
+
+namespace SyriRen
+{
+    public sealed partial class ValreVoBridgeHost : System.Windows.Controls.UserControl
+    {
+        private static int ApplyHairlineToImportedSelection(dynamic imported, dynamic document)
+        {
+            if (imported == null)
+            {
+                return 0;
+            }
+
+            double hairlineMm = GetValreVoHairlineWidth(document);
+            int changed = 0;
+            int count = SafeRangeCount(imported);
+            for (int i = 1; i <= count; i++)
+            {
+                try
+                {
+                    changed += (int)ApplyHairlineShapeTree(imported.Item(i), hairlineMm, 0);
+                }
+                catch
+                {
+                    try { changed += (int)ApplyHairlineShapeTree(imported[i], hairlineMm, 0); } catch { }
+                }
+            }
+            return changed;
+        }
+    }
+}
