@@ -7,7 +7,7 @@ using System.Windows.Threading;
 
 namespace SyriRen
 {
-    public sealed class ValreVoBridgeHost : UserControl
+    public sealed partial class ValreVoBridgeHost : UserControl
     {
         private static int ApplyHairlineShapeTree(dynamic shape, double hairlineWidth, int depth)
         {

@@ -87,6 +87,12 @@ namespace SyriRen
         [DllImport("kernel32.dll")]
         private static extern uint GetCurrentThreadId();
 
+        [ComImport, Guid("2e941141-7f97-4756-ba1d-9decde894a3d"), InterfaceType(ComInterfaceType.InterfaceIsIUnknown)]
+        private interface IApplicationActivationManager
+        {
+            void ActivateApplication([MarshalAs(UnmanagedType.LPWStr)] string appUserModelId, [MarshalAs(UnmanagedType.LPWStr)] string arguments, uint options, out uint processId);
+        }
+
         public ValreVoBridgeHost(Corel.Interop.VGCore.Application app)
         {
             pendingSelectionQueue = new System.Collections.Generic.Queue<string>();
@@ -278,6 +284,46 @@ namespace SyriRen
                 }
             }
             return found;
+        }
+
+        private void EnsureToolbar()
+        {
+            lock (ProcessToolbarSync)
+            {
+                if (!processToolbarInitialized)
+                {
+                    string[][] commands =
+                    {
+                        new[] { CmdOpen, BridgeCaption(), BridgeTooltip(), "open.png" },
+                        new[] { CmdAdd, Tr("ДОДАТИ", "ADD"), Tr("Додати виділене в ValreVo", "Add selection to ValreVo"), "add.png" },
+                        new[] { CmdArea, Tr("ПЛОЩА", "AREA"), Tr("Чиста площа виділення", "Net area of selection"), "area.png" },
+                        new[] { CmdPerimeter, Tr("ПЕРИМЕТР", "PERIMETER"), Tr("Сумарний периметр виділення", "Total perimeter of selection"), "perimeter.png" },
+                        new[] { CmdCount, Tr("КІЛЬКІСТЬ", "COUNT"), Tr("Кількість виділених об'єктів", "Selected object count"), "count.png" }
+                    };
+                    foreach (string[] command in commands)
+                    {
+                        try { corelApp.AddPluginCommand(command[0], command[1], command[2]); } catch { }
+                    }
+                    try { corelApp.OnPluginCommand += CorelApp_OnPluginCommand; } catch { }
+                    try { corelApp.OnUpdatePluginCommand += CorelApp_OnUpdatePluginCommand; } catch { }
+                    try
+                    {
+                        dynamic bar = FindToolbarBar();
+                        if (bar == null) bar = corelApp.CommandBars.Add(ToolbarName);
+                        for (int i = 0; i < commands.Length; i++)
+                        {
+                            EnsureToolbarButton(bar, commands[i][0], commands[i][1], commands[i][2], commands[i][3], i == 0 ? 160 : 90);
+                        }
+                        bar.Visible = true;
+                    }
+                    catch
+                    {
+                    }
+                    processToolbarInitialized = true;
+                }
+            }
+            toolbarInitialized = true;
+            UpdateToolbarLanguage();
         }
     }
 }

@@ -12,10 +12,6 @@ namespace SyriRen
 {
     public sealed partial class ValreVoBridgeHost : System.Windows.Controls.UserControl
     {
-        private TextBlock sessionText;
-        private DispatcherTimer bridgeTimer;
-        private readonly Queue<string> pendingSelectionQueue = new Queue<string>();
-
         private static string BuildSourceSvg(List<Dictionary<string, object>> objects)
         {
             double minX = double.PositiveInfinity, minY = double.PositiveInfinity, maxX = double.NegativeInfinity, maxY = double.NegativeInfinity;

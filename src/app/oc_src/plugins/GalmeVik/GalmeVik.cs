@@ -64,5 +64,21 @@ namespace SyriRen
 
             return style;
         }
+
+        private static string CorelColorToHex(dynamic color)
+        {
+            try
+            {
+                dynamic rgb = color.GetCopy();
+                rgb.ConvertToRGB();
+                return "#" + Convert.ToInt32(rgb.RGBRed, CultureInfo.InvariantCulture).ToString("X2", CultureInfo.InvariantCulture)
+                    + Convert.ToInt32(rgb.RGBGreen, CultureInfo.InvariantCulture).ToString("X2", CultureInfo.InvariantCulture)
+                    + Convert.ToInt32(rgb.RGBBlue, CultureInfo.InvariantCulture).ToString("X2", CultureInfo.InvariantCulture);
+            }
+            catch
+            {
+                return "#000000";
+            }
+        }
     }
 }
