@@ -1,7 +1,6 @@
 // Stand-in for CorelDRAW's interop assembly Corel.Interop.VGCore, which is not on NuGet.
 // It holds only what the ValreVo bridge binds to, as plain values and lists: no drawing engine, no SVG parser.
 // Inside CorelDRAW, CorelDRAW's own Corel.Interop.VGCore replaces it.
-using System;
 using System.Collections;
 using System.Collections.Generic;
 
@@ -35,9 +34,11 @@ namespace Corel.Interop.VGCore
 
     public class Application
     {
+#pragma warning disable CS0067 // CorelDRAW's command UI raises these; this stand-in has none.
         public event PluginCommandHandler OnPluginCommand;
 
         public event UpdatePluginCommandHandler OnUpdatePluginCommand;
+#pragma warning restore CS0067
 
         public Document ActiveDocument { get; internal set; }
 
@@ -106,15 +107,13 @@ namespace Corel.Interop.VGCore
         }
     }
 
-    public class ShapeRange : IEnumerable
+    public class ShapeRange
     {
         private readonly List<object> shapes = new List<object>();
 
         public int Count { get { return shapes.Count; } }
 
         public object this[int index] { get { return shapes[index - 1]; } }
-
-        public IEnumerator GetEnumerator() { return shapes.GetEnumerator(); }
     }
 
     public class CommandBars : IEnumerable
