@@ -126,8 +126,10 @@ namespace SyriRen
             string dir = BridgeDir();
             string path = Path.Combine(dir, "pending.json");
             if (File.Exists(path)) return;
-            string json = pendingSelectionQueue.Dequeue();
-            PublishPendingNow(json);
+            string json = pendingSelectionQueue.Peek();
+            try { PublishPendingNow(json); }
+            catch { return; } // Keep the selection queued; retry on the next tick.
+            pendingSelectionQueue.Dequeue();
             sessionText.Text = pendingSelectionQueue.Count > 0
                 ? Tr("Desktop link: наступний selection відправлено · у черзі ", "Desktop link: next selection sent · queued ") + pendingSelectionQueue.Count.ToString(CultureInfo.InvariantCulture)
                 : Tr("Desktop link: наступний selection відправлено", "Desktop link: next selection sent");
