@@ -27,7 +27,7 @@ namespace SyriRen
 
             int oldReferencePoint = Convert.ToInt32(doc.ReferencePoint);
             ((dynamic)doc).ReferencePoint = 9;
-            double unit = corelApp.ConvertUnits(1.0, doc.Unit, VGCore.cdrUnit.cdrMillimeter);
+            double mmPerUnit = corelApp.ConvertUnits(1.0, doc.Unit, VGCore.cdrUnit.cdrMillimeter);
 
             var objects = new List<Dictionary<string, object>>();
             try
@@ -66,7 +66,7 @@ namespace SyriRen
                         }
                         dynamic subpaths = ExtractCanonicalSubpathObjects(
                             conversionShape,
-                            unit,
+                            mmPerUnit,
                             temporaryWasCreated,
                             leafIndex);
                         dynamic visualStyle = CaptureVisualStyle(item);

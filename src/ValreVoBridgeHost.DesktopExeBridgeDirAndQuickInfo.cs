@@ -98,7 +98,7 @@ namespace SyriRen
       string packageRoute = PackageRoute();
       if (packageRoute != null)
       {
-        string packageFullName = packageRoute.Substring(0, packageRoute.IndexOf('!'));
+        string packageFamilyName = packageRoute.Substring(0, packageRoute.IndexOf('!'));
         Guid localAppData = new Guid("F1B32785-6FBA-4FCF-9D55-7B8E7F157091");
         IntPtr pathPtr;
         int hr = SHGetKnownFolderPath(ref localAppData, 0x00010000u, IntPtr.Zero, out pathPtr);
@@ -106,7 +106,7 @@ namespace SyriRen
         {
           Marshal.ThrowExceptionForHR(hr);
           string localAppDataPath = Marshal.PtrToStringUni(pathPtr);
-          return Path.Combine(localAppDataPath, "Packages", packageFullName, "LocalState", "CorelBridge");
+          return Path.Combine(localAppDataPath, "Packages", packageFamilyName, "LocalState", "CorelBridge");
         }
         finally
         {

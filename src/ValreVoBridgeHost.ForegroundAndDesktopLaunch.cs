@@ -29,19 +29,19 @@ namespace SyriRen
             } catch {}
             if (fitView) {
             try {
-                dynamic doc = corelApp.ActiveWindow;
-                if (doc != null) {
+                dynamic window = corelApp.ActiveWindow;
+                if (window != null) {
                     try {
                         dynamic range = corelApp.ActiveSelectionRange;
                         if (range != null && SafeRangeCount(range) > 0) {
-                            doc.ActiveView.ToFitSelection();
+                            window.ActiveView.ToFitSelection();
                             fittedCurrentSelection = true;
                         }
                     } catch {}
                     if (!fittedCurrentSelection) {
-                        try { doc.ActiveView.ToFitAllObjects(); fittedCurrentSelection = true; } catch {}
+                        try { window.ActiveView.ToFitAllObjects(); fittedCurrentSelection = true; } catch {}
                     }
-                    try { doc.Refresh(); } catch {}
+                    try { window.Refresh(); } catch {}
                 }
             } catch {}
             }
@@ -84,23 +84,23 @@ namespace SyriRen
             try {
                 IntPtr currentFg = GetForegroundWindow();
                 uint currentThread = GetCurrentThreadId();
-                uint fgProcess = 0, ignored;
-                if (currentFg != IntPtr.Zero) fgProcess = GetWindowThreadProcessId(currentFg, out ignored);
-                uint targetProcess = GetWindowThreadProcessId(hwnd, out ignored);
+                uint fgThread = 0, ignored;
+                if (currentFg != IntPtr.Zero) fgThread = GetWindowThreadProcessId(currentFg, out ignored);
+                uint targetThread = GetWindowThreadProcessId(hwnd, out ignored);
                 bool attachedFg = false, attachedTarget = false;
                 try {
-                    if (fgProcess != 0 && fgProcess != currentThread)
-                        attachedFg = AttachThreadInput(currentThread, fgProcess, true);
-                    if (targetProcess != 0 && targetProcess != currentThread && targetProcess != fgProcess)
-                        attachedTarget = AttachThreadInput(currentThread, targetProcess, true);
+                    if (fgThread != 0 && fgThread != currentThread)
+                        attachedFg = AttachThreadInput(currentThread, fgThread, true);
+                    if (targetThread != 0 && targetThread != currentThread && targetThread != fgThread)
+                        attachedTarget = AttachThreadInput(currentThread, targetThread, true);
                     BringWindowToTop(hwnd);
                     bool ok = SetForegroundWindow(hwnd);
                     try { SetFocus(hwnd); } catch {}
                     return ok || GetForegroundWindow() == hwnd;
                 }
                 finally {
-                    if (attachedTarget) { try { AttachThreadInput(currentThread, targetProcess, false); } catch {} }
-                    if (attachedFg) { try { AttachThreadInput(currentThread, fgProcess, false); } catch {} }
+                    if (attachedTarget) { try { AttachThreadInput(currentThread, targetThread, false); } catch {} }
+                    if (attachedFg) { try { AttachThreadInput(currentThread, fgThread, false); } catch {} }
                 }
             }
             catch {
@@ -144,12 +144,12 @@ namespace SyriRen
         {
             string bridge = BridgeDir();
             Directory.CreateDirectory(bridge);
-            string source = Path.Combine(bridge, "transfer_result.json");
+            string path = Path.Combine(bridge, "transfer_result.json");
             string tmp = Path.Combine(bridge, "transfer_result.tmp");
             var serializer = new JavaScriptSerializer { MaxJsonLength = int.MaxValue };
             File.WriteAllText(tmp, serializer.Serialize(result), new UTF8Encoding(false));
-            if (File.Exists(source)) File.Delete(source);
-            File.Move(tmp, source);
+            if (File.Exists(path)) File.Delete(path);
+            File.Move(tmp, path);
         }
 
         static string ReadDesktopRoute()

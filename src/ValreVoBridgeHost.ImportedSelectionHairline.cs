@@ -13,18 +13,18 @@ namespace SyriRen
                 return 0;
             }
 
-            double hairlineMm = GetValreVoHairlineWidth(document);
+            double hairlineWidth = GetValreVoHairlineWidth(document);
             int changed = 0;
             int count = SafeRangeCount(imported);
             for (int i = 1; i <= count; i++)
             {
                 try
                 {
-                    changed += (int)ApplyHairlineShapeTree(imported.Item(i), hairlineMm, 0);
+                    changed += (int)ApplyHairlineShapeTree(imported.Item(i), hairlineWidth, 0);
                 }
                 catch
                 {
-                    try { changed += (int)ApplyHairlineShapeTree(imported[i], hairlineMm, 0); } catch { }
+                    try { changed += (int)ApplyHairlineShapeTree(imported[i], hairlineWidth, 0); } catch { }
                 }
             }
             return changed;

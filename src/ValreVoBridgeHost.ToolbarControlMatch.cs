@@ -13,15 +13,15 @@ namespace SyriRen
         private bool ToolbarControlMatchesCommand(object control, string commandId)
         {
             dynamic item = control;
-            string toolTip = "";
+            string tag = "";
             string caption = "";
-            string text = "";
+            string toolTipText = "";
             string description = "";
-            try { toolTip = Convert.ToString(item.Tag, CultureInfo.InvariantCulture) ?? ""; } catch { }
-            if (string.Equals(toolTip, commandId, StringComparison.OrdinalIgnoreCase))
+            try { tag = Convert.ToString(item.Tag, CultureInfo.InvariantCulture) ?? ""; } catch { }
+            if (string.Equals(tag, commandId, StringComparison.OrdinalIgnoreCase))
                 return true;
             try { caption = Convert.ToString(item.Caption, CultureInfo.InvariantCulture) ?? ""; } catch { }
-            try { text = Convert.ToString(item.ToolTipText, CultureInfo.InvariantCulture) ?? ""; } catch { }
+            try { toolTipText = Convert.ToString(item.ToolTipText, CultureInfo.InvariantCulture) ?? ""; } catch { }
             try { description = Convert.ToString(item.DescriptionText, CultureInfo.InvariantCulture) ?? ""; } catch { }
             string[] expected;
             if (string.Equals(commandId, CmdOpen, StringComparison.OrdinalIgnoreCase))
@@ -39,7 +39,7 @@ namespace SyriRen
             foreach (string value in expected)
             {
                 if (string.Equals(caption, value, StringComparison.OrdinalIgnoreCase) ||
-                    string.Equals(text, value, StringComparison.OrdinalIgnoreCase) ||
+                    string.Equals(toolTipText, value, StringComparison.OrdinalIgnoreCase) ||
                     string.Equals(description, value, StringComparison.OrdinalIgnoreCase))
                 {
                     return true;
