@@ -162,7 +162,7 @@ namespace SyriRen
                     return;
                 }
 
-                string payload = SerializePretty(captured.Request);
+                string payload = SerializeJson(captured.Request);
                 PublishPending(payload);
 
                 sessionText.Text = Tr("Звʼязок із Desktop: додано · ", "Desktop link: added · ") + captured.Session.DocumentName + " · " + captured.Session.SessionId;

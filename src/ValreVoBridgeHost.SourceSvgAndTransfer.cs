@@ -34,10 +34,10 @@ namespace SyriRen
             double svgH = Math.Max(10.0, contentH + 10.0);
             var svg = new System.Text.StringBuilder();
             svg.Append("<svg xmlns=\"http://www.w3.org/2000/svg\" version=\"1.1\" viewBox=\"0 0 ")
-               .Append(F(svgW)).Append(" ").Append(F(svgH)).Append("\" width=\"")
-               .Append(F(svgW)).Append("mm\" height=\"").Append(F(svgH)).Append("mm\" ")
-               .Append("data-orange-corel-content-width-mm=\"").Append(F(contentW)).Append("\" ")
-               .Append("data-orange-corel-content-height-mm=\"").Append(F(contentH)).Append("\">");
+               .Append(FormatNumber(svgW)).Append(" ").Append(FormatNumber(svgH)).Append("\" width=\"")
+               .Append(FormatNumber(svgW)).Append("mm\" height=\"").Append(FormatNumber(svgH)).Append("mm\" ")
+               .Append("data-orange-corel-content-width-mm=\"").Append(FormatNumber(contentW)).Append("\" ")
+               .Append("data-orange-corel-content-height-mm=\"").Append(FormatNumber(contentH)).Append("\">");
             foreach (var entry in objects)
             {
                 string corelId = Convert.ToString(entry["id"], CultureInfo.InvariantCulture);
@@ -53,15 +53,15 @@ namespace SyriRen
                 double strokeWidthMm = visual != null && visual.ContainsKey("stroke_width_mm") ? ToDouble(visual["stroke_width_mm"]) : 0.0;
                 string fillMode = visual != null && visual.ContainsKey("fill_mode") ? Convert.ToString(visual["fill_mode"], CultureInfo.InvariantCulture) : "fallback";
                 // Keep every drawable object in its original source geometry; the outline is only recorded as data.
-                svg.Append("<path data-sign-corel-id=\"").Append(Xml(corelId)).Append("\" ")
-                   .Append("data-orange-corel-group=\"").Append(Xml(entry.ContainsKey("source_group") ? Convert.ToString(entry["source_group"], CultureInfo.InvariantCulture) : "")).Append("\" ")
+                svg.Append("<path data-sign-corel-id=\"").Append(EscapeXml(corelId)).Append("\" ")
+                   .Append("data-orange-corel-group=\"").Append(EscapeXml(entry.ContainsKey("source_group") ? Convert.ToString(entry["source_group"], CultureInfo.InvariantCulture) : "")).Append("\" ")
                    .Append("data-sign-corel-index=\"").Append(Convert.ToString(entry["source_index"], CultureInfo.InvariantCulture)).Append("\" transform=\"translate(")
-                   .Append(F(localX)).Append(" ").Append(F(localY)).Append(")\" ")
-                   .Append("fill=\"").Append(Xml(fill)).Append("\" stroke=\"none\" ")
-                   .Append("data-orange-corel-outline=\"").Append(Xml(stroke)).Append("\" ")
-                   .Append("data-orange-corel-outline-width-mm=\"").Append(F(Math.Max(0.0, strokeWidthMm))).Append("\" ")
-                   .Append("data-orange-corel-fill=\"").Append(Xml(fill)).Append("\" ")
-                   .Append("data-orange-corel-fill-mode=\"").Append(Xml(fillMode)).Append("\" ")
+                   .Append(FormatNumber(localX)).Append(" ").Append(FormatNumber(localY)).Append(")\" ")
+                   .Append("fill=\"").Append(EscapeXml(fill)).Append("\" stroke=\"none\" ")
+                   .Append("data-orange-corel-outline=\"").Append(EscapeXml(stroke)).Append("\" ")
+                   .Append("data-orange-corel-outline-width-mm=\"").Append(FormatNumber(Math.Max(0.0, strokeWidthMm))).Append("\" ")
+                   .Append("data-orange-corel-fill=\"").Append(EscapeXml(fill)).Append("\" ")
+                   .Append("data-orange-corel-fill-mode=\"").Append(EscapeXml(fillMode)).Append("\" ")
                    .Append("fill-rule=\"evenodd\" d=\"");
                 var subpaths = entry["subpaths"] as List<Dictionary<string, object>>;
                 if (subpaths != null)
@@ -71,7 +71,7 @@ namespace SyriRen
                         var segments = subpath["segments"] as List<Dictionary<string, object>>;
                         if (segments == null || segments.Count == 0) continue;
                         var first = segments[0]["p0"] as object[];
-                        svg.Append("M ").Append(F(ToDouble(first[0]))).Append(" ").Append(F(ToDouble(first[1]))).Append(" ");
+                        svg.Append("M ").Append(FormatNumber(ToDouble(first[0]))).Append(" ").Append(FormatNumber(ToDouble(first[1]))).Append(" ");
                         foreach (var segment in segments)
                         {
                             string type = Convert.ToString(segment["type"], CultureInfo.InvariantCulture);
@@ -81,11 +81,11 @@ namespace SyriRen
                                 var c1 = segment["c1"] as object[];
                                 var c2 = segment["c2"] as object[];
                                 svg.Append("C ")
-                                   .Append(F(ToDouble(c1[0]))).Append(" ").Append(F(ToDouble(c1[1]))).Append(" ")
-                                   .Append(F(ToDouble(c2[0]))).Append(" ").Append(F(ToDouble(c2[1]))).Append(" ")
-                                   .Append(F(ToDouble(p1[0]))).Append(" ").Append(F(ToDouble(p1[1]))).Append(" ");
+                                   .Append(FormatNumber(ToDouble(c1[0]))).Append(" ").Append(FormatNumber(ToDouble(c1[1]))).Append(" ")
+                                   .Append(FormatNumber(ToDouble(c2[0]))).Append(" ").Append(FormatNumber(ToDouble(c2[1]))).Append(" ")
+                                   .Append(FormatNumber(ToDouble(p1[0]))).Append(" ").Append(FormatNumber(ToDouble(p1[1]))).Append(" ");
                             }
-                            else svg.Append("L ").Append(F(ToDouble(p1[0]))).Append(" ").Append(F(ToDouble(p1[1]))).Append(" ");
+                            else svg.Append("L ").Append(FormatNumber(ToDouble(p1[0]))).Append(" ").Append(FormatNumber(ToDouble(p1[1]))).Append(" ");
                         }
                         bool closed = subpath.ContainsKey("closed") && Convert.ToBoolean(subpath["closed"], CultureInfo.InvariantCulture);
                         if (closed) svg.Append("Z ");

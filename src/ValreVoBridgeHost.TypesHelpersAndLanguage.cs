@@ -74,8 +74,8 @@ namespace SyriRen
         private static bool HasCurve(object shape) { try { dynamic s=(dynamic)shape; return s.Curve != null; } catch { return false; } }
 
         private static double ToDouble(object v) { return Convert.ToDouble(v, CultureInfo.InvariantCulture); }
-        private static string F(double v) { if (Math.Abs(v)<0.0000000001) v=0; return v.ToString("0.##########", CultureInfo.InvariantCulture); }
-        private static string Xml(string s) { return (s ?? "").Replace("&","&amp;").Replace("\"","&quot;").Replace("<","&lt;").Replace(">","&gt;"); }
+        private static string FormatNumber(double v) { if (Math.Abs(v)<0.0000000001) v=0; return v.ToString("0.##########", CultureInfo.InvariantCulture); }
+        private static string EscapeXml(string s) { return (s ?? "").Replace("&","&amp;").Replace("\"","&quot;").Replace("<","&lt;").Replace(">","&gt;"); }
         private static Grid Line(string label, string value) {
             Grid g=new Grid(); g.Margin=new Thickness(0,3,0,3);
             g.ColumnDefinitions.Add(new ColumnDefinition(){Width=new GridLength(150)});
@@ -128,7 +128,7 @@ namespace SyriRen
             return "CorelDocument";
         }
 
-        private static string SerializePretty(object value) { JavaScriptSerializer js=new JavaScriptSerializer(){MaxJsonLength=int.MaxValue}; return js.Serialize(value); }
+        private static string SerializeJson(object value) { JavaScriptSerializer js=new JavaScriptSerializer(){MaxJsonLength=int.MaxValue}; return js.Serialize(value); }
 
         private void OnHostLoaded(object sender, RoutedEventArgs e)
         {
