@@ -20,11 +20,11 @@ namespace SyriRen
             {
                 try
                 {
-                    changed += (int)ApplyHairlineShapeTree(imported.Item(i), hairlineWidth, 0);
+                    changed += ApplyHairlineShapeTree(imported.Item(i), hairlineWidth, 0);
                 }
                 catch
                 {
-                    try { changed += (int)ApplyHairlineShapeTree(imported[i], hairlineWidth, 0); } catch { }
+                    try { changed += ApplyHairlineShapeTree(imported[i], hairlineWidth, 0); } catch { }
                 }
             }
             return changed;

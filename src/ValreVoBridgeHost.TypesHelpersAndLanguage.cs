@@ -71,7 +71,7 @@ namespace SyriRen
             public double PerimeterMM;
         }
 
-        private static bool HasCurve(object shape) { try { dynamic s=(dynamic)shape; return s.Curve != null; } catch { return false; } }
+        private static bool HasCurve(object shape) { try { dynamic s=shape; return s.Curve != null; } catch { return false; } }
 
         private static double ToDouble(object v) { return Convert.ToDouble(v, CultureInfo.InvariantCulture); }
         private static string FormatNumber(double v) { if (Math.Abs(v)<0.0000000001) v=0; return v.ToString("0.##########", CultureInfo.InvariantCulture); }

@@ -21,7 +21,7 @@ namespace SyriRen
             if (items == null || d == null) return;
             try
             {
-                int n = (int)SafeRangeCount(items);
+                int n = SafeRangeCount(items);
 
                 if (n != 1) return;
 
