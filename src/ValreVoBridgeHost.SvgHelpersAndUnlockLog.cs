@@ -40,7 +40,7 @@ namespace SyriRen
                 try
                 {
                     int type = Convert.ToInt32(shape.Type, CultureInfo.InvariantCulture);
-                    if (type == 0)
+                    if (type == (int)Corel.Interop.VGCore.cdrShapeType.cdrNoShape)
                     {
                         try
                         {
